@@ -67,17 +67,16 @@ internal static class MetadataTypeReferenceScanner
         var resolutionScopeSize = maxTableRows < 1 << 14 ? 2 : 4;
         var typeRefRowSize = resolutionScopeSize + (2 * stringIndexSize);
 
-        // Module rows precede TypeRef rows. So moduleRowsStart is where TypeRef rows begin, and
-        // typeRefRowsStart is where they end.
-        var moduleRowsStart = rowSetEnd + (moduleRows * moduleRowSize);
-        var typeRefRowsStart = moduleRowsStart + (typeRefRows * typeRefRowSize);
-        if (typeRefRowsStart > tables.Length)
+        // Module rows precede TypeRef rows.
+        var typeRefRowsStart = rowSetEnd + (moduleRows * moduleRowSize);
+        var typeRefRowsEnd = typeRefRowsStart + (typeRefRows * typeRefRowSize);
+        if (typeRefRowsEnd > tables.Length)
         {
             return true;
         }
 
-        for (var row = (int)moduleRowsStart;
-             row < typeRefRowsStart;
+        for (var row = (int)typeRefRowsStart;
+             row < typeRefRowsEnd;
              row += typeRefRowSize)
         {
             // Each TypeRef row holds its name index before its namespace index.
