@@ -37,9 +37,9 @@ internal static class MetadataTypeReferenceScanner
             return true;
         }
 
-        var tableHeap = tables[6];
+        var heapSizes = tables[6];
         // Unknown heap-size bits could change index widths, so the row layout cannot be computed.
-        if ((tableHeap & ~KnownHeapSizes) != 0)
+        if ((heapSizes & ~KnownHeapSizes) != 0)
         {
             return true;
         }
@@ -59,8 +59,8 @@ internal static class MetadataTypeReferenceScanner
         maxTableRows = Math.Max(maxTableRows, RowCount(tables, valid, ModuleRefTable));
         maxTableRows = Math.Max(maxTableRows, RowCount(tables, valid, AssemblyRefTable));
 
-        var stringIndexSize = (tableHeap & LargeStringHeap) != 0 ? 4 : 2;
-        var guidIndexSize = (tableHeap & LargeGuidHeap) != 0 ? 4 : 2;
+        var stringIndexSize = (heapSizes & LargeStringHeap) != 0 ? 4 : 2;
+        var guidIndexSize = (heapSizes & LargeGuidHeap) != 0 ? 4 : 2;
         var moduleRowSize = 2 + stringIndexSize + (3 * guidIndexSize);
         // The resolution-scope index spends 2 bits on its tag. Two bytes therefore hold rows only
         // below 1 << 14 in the largest table it can point at.
