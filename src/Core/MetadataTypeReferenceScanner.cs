@@ -47,8 +47,8 @@ internal static class MetadataTypeReferenceScanner
         var valid = ReadUInt64(tables, 8);
         // One 4-byte row count follows for each set bit in valid. For example, three present
         // tables end the counts at 24 + 12 = 36.
-        var rowSetEnd = 24L + (4L * BitOperations.PopCount(valid));
-        if (rowSetEnd > tables.Length)
+        var rowCountsEnd = 24L + (4L * BitOperations.PopCount(valid));
+        if (rowCountsEnd > tables.Length)
         {
             return true;
         }
@@ -68,7 +68,7 @@ internal static class MetadataTypeReferenceScanner
         var typeRefRowSize = resolutionScopeSize + (2 * stringIndexSize);
 
         // Module rows precede TypeRef rows.
-        var typeRefRowsStart = rowSetEnd + (moduleRows * moduleRowSize);
+        var typeRefRowsStart = rowCountsEnd + (moduleRows * moduleRowSize);
         var typeRefRowsEnd = typeRefRowsStart + (typeRefRows * typeRefRowSize);
         if (typeRefRowsEnd > tables.Length)
         {
