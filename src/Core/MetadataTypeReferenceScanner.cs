@@ -11,7 +11,7 @@ namespace Autofac.Core;
 internal static class MetadataTypeReferenceScanner
 {
     private const uint MetadataSignature = 0x424A5342;
-    private const uint TablesStreamName = 0x0000007E23;
+    private const uint TablesStreamName = 0x00007E23;
     private const uint UncompressedTablesStreamName = 0x00002D23;
     private const uint StringsStreamNameStart = 0x72745323;
     private const uint StringsStreamNameEnd = 0x73676E69;
